@@ -21,6 +21,9 @@ namespace Quarirel
         {
             Root = Path.GetFullPath(root);
             Directory.CreateDirectory(Root);
+            // Mono implements neither WindowsIdentity.User nor SetAccessControl; there the folder
+            // keeps the permissions of the user's home.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             var security = new DirectorySecurity();
             // Inherited entries are dropped without being copied, so only the current user and
             // LocalSystem keep access to the folder and everything created in it.

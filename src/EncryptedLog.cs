@@ -102,9 +102,9 @@ namespace Quarirel
                     rsa.FromXmlString(Validation.Utf8.GetString(DataStore.Resource("log-public-key.xml")));
                     encryptedKey = rsa.Encrypt(dataKey, true);
                 }
-                // Each entry is one self-contained JSON line, and format identifies this layout.
+                // Each entry is one self-contained JSON line, and v identifies this layout.
                 return JsonConvert.SerializeObject(new {
-                    format = 1,
+                    v = 1,
                     key = Convert.ToBase64String(encryptedKey),
                     nonce = Convert.ToBase64String(nonce),
                     data = Convert.ToBase64String(Crypto.Gcm(true, dataKey, nonce, serialized))

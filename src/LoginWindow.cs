@@ -85,7 +85,7 @@ namespace Quarirel
                 // Pushes the forgot link to the row's right edge by growing its left margin.
                 // Example: 472 width − 200 checkbox − 8 margin − 60 link = 204. The floor is 24 px
                 // at 96 DPI (30 at 120), and a row that is too narrow wraps the link.
-                var width = Math.Max((int)(24 * DeviceDpi / 96f), options.ClientSize.Width - startup.Width - startup.Margin.Horizontal - forgot.Width);
+                var width = Math.Max((int)(24 * Ui.Dpi / 96f), options.ClientSize.Width - startup.Width - startup.Margin.Horizontal - forgot.Width);
                 // Changing Margin makes the panel lay out again. Assigning only on a real change
                 // stops this handler from re-triggering itself endlessly.
                 if (forgot.Margin.Left != width) forgot.Margin = new Padding(width, forgot.Margin.Top, 0, forgot.Margin.Bottom);
@@ -492,7 +492,7 @@ namespace Quarirel
             // Restarting the timer gives each new notice a full 5 seconds.
             timer.Stop();
             Show();
-            var scale = DeviceDpi / 96f;
+            var scale = Ui.Dpi / 96f;
             // The toast appears on the screen under the cursor, not always the primary one.
             var screen = Screen.FromPoint(Cursor.Position).WorkingArea;
             // 400 px is scaled by DPI (600 at 144 DPI) and capped so the 18 px insets on both
@@ -501,16 +501,16 @@ namespace Quarirel
             title.SetBounds((int)(76 * scale), (int)(20 * scale), Width - (int)(124 * scale), (int)(22 * scale));
             body.SetBounds((int)(76 * scale), (int)(47 * scale), Width - (int)(110 * scale), body.Height);
             close.SetBounds(Width - (int)(40 * scale), (int)(12 * scale), (int)(28 * scale), (int)(28 * scale));
-            var margin = Math.Max(12, (int)(16 * DeviceDpi / 96.0));
+            var margin = Math.Max(12, (int)(16 * Ui.Dpi / 96.0));
             var measured = TextRenderer.MeasureText(body.Text, body.Font,
                 new Size(body.Width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
             // The body height is clamped to between one and five font lines. Longer text is cut
             // off by AutoEllipsis.
             body.Height = Math.Min(Math.Max(measured, body.Font.Height), body.Font.Height * 5);
-            Height = Math.Max((int)(108 * DeviceDpi / 96.0), body.Bottom + margin);
+            Height = Math.Max((int)(108 * Ui.Dpi / 96.0), body.Bottom + margin);
             // The region is rebuilt on every call because the size changes. The old region is
             // disposed only after it has been replaced.
-            using (var path = RoundCard(new Rectangle(0, 0, Width, Height), 14 * DeviceDpi / 96f))
+            using (var path = RoundCard(new Rectangle(0, 0, Width, Height), 14 * Ui.Dpi / 96f))
             {
                 var old = Region;
                 Region = new Region(path);
@@ -538,7 +538,7 @@ namespace Quarirel
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            var scale = DeviceDpi / 96f;
+            var scale = Ui.Dpi / 96f;
             var graphics = e.Graphics;
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             var green = Color.FromArgb(Theme.Dark ? 101 : 22, Theme.Dark ? 214 : 143, Theme.Dark ? 169 : 101);
