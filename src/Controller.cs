@@ -56,7 +56,10 @@ namespace Quarirel
         public bool CanRetryLoopback { get; private set; }
         public bool CanOfferLoopbackRepair { get; private set; }
         public bool RenewalOpen { get; set; }
-        public bool LastAccountSaved { get; private set; }
+        /// <summary>
+        /// False only after a sign-in succeeded but its account could not be saved.
+        /// </summary>
+        public bool LastAccountSaved { get; private set; } = true;
         public string DeviceErrorCode { get; private set; }
         public string DeviceSuffix { get { return api.DeviceSuffix; } }
         public string DeviceManagementUrl { get { return ExternalBrowser.Website(Catalog.Domains.Website) + "user/devices"; } }
@@ -205,6 +208,14 @@ namespace Quarirel
             Begin("正在连接…");
             try { await Start(Selected, mode, token); }
             catch (OperationCanceledException) { }
+            catch (FastSwitchFailure ex) when (ex.OriginalUsable && Connected)
+            {
+                // The core went back to the session it had (mode change, whitelist reload), which
+                // still carries traffic: the connection stays as it was.
+                log.Write("proxy-connect", ex.ToString());
+                if (ex.ConfigurationUnconfirmed) Status = "代理可用，配置待确认";
+                Notice?.Invoke("当前线路连接失败，请尝试切换其他线路，或稍后重新连接。");
+            }
             catch (Exception ex) { Failed(ex, "proxy-connect"); }
             finally { End(); }
         }

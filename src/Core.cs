@@ -116,7 +116,7 @@ namespace Quarirel
             try
             {
                 using (var p = Process.GetProcessById(recovered.Pid))
-                    if (p.StartTime.ToUniversalTime().Ticks == recovered.Started &&
+                    if (SameStart(p, recovered.Started) &&
                         string.Equals(p.MainModule.FileName, executable, StringComparison.OrdinalIgnoreCase))
                     { p.Kill(); p.WaitForExit(3000); }
             }
@@ -567,6 +567,16 @@ namespace Quarirel
         }
 
         /// <summary>
+        /// Windows keeps a process's start time exactly; Mono works it out from /proc on every
+        /// read, which varies by less than one 10 ms clock tick.
+        /// </summary>
+        static bool SameStart(Process process, long started)
+        {
+            var ticks = process.StartTime.ToUniversalTime().Ticks;
+            return Environment.OSVersion.Platform == PlatformID.Win32NT ? ticks == started : Math.Abs(ticks - started) < TimeSpan.TicksPerMillisecond * 10;
+        }
+
+        /// <summary>
         /// A missing or already-exited process only removes the stale record. Any other failure,
         /// including a kill that does not finish within 3 s, keeps the record and becomes a
         /// ClientFailure.
@@ -579,7 +589,7 @@ namespace Quarirel
             {
                 using (Process previous = Process.GetProcessById(identity.Pid))
                 {
-                    if (previous.StartTime.ToUniversalTime().Ticks == identity.Started &&
+                    if (SameStart(previous, identity.Started) &&
                         string.Equals(previous.MainModule.FileName, executable, StringComparison.OrdinalIgnoreCase))
                     {
                         previous.Kill();

@@ -347,7 +347,9 @@ namespace Quarirel {
 		}
 		static void Capture(Control control,string file) {
 			using(var bitmap=new Bitmap(control.Width,control.Height)){
-				control.DrawToBitmap(bitmap,new Rectangle(Point.Empty,control.Size));
+				// Mono's DrawToBitmap paints only the background, so off Windows the window is
+				// copied from the screen, clamped to it (X11 refuses a region past its edge).
+				if(Environment.OSVersion.Platform==PlatformID.Win32NT)control.DrawToBitmap(bitmap,new Rectangle(Point.Empty,control.Size));else{var o=control.PointToScreen(Point.Empty);var r=Rectangle.Intersect(new Rectangle(o,control.ClientSize),Screen.PrimaryScreen.Bounds);using(var g=Graphics.FromImage(bitmap))g.CopyFromScreen(r.X,r.Y,0,0,r.Size);}
 				bitmap.Save(file);}
 		}
 	}

@@ -51,6 +51,10 @@ namespace Quarirel.Tests
             Assert.Equal(controller.Nodes.Select(n => n.Id), again.Nodes.Select(n => n.Id));
             await again.Update(again.Session.Email, again.Session.Password);
             Assert.Equal(new[] { "节点更新成功" }, notices);
+            await again.Logout();
+            Assert.Null(again.Session);
+            Assert.Empty(again.Nodes);
+            Assert.Null((await Open()).Session);
         }
 
         [Fact]

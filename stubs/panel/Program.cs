@@ -156,7 +156,7 @@ app.MapGet("/", () => Page("河对岸云服务", "<p>稳定、快速的跨境网
     "<li><a href='/user/tutorial'>使用教程</a></li><li><a href='/download'>下载客户端</a></li></ul><p>续费请在客户端菜单中点击「官网续费」。</p>"));
 app.MapGet("/user/tutorial", () => Page("使用教程", "<ol><li>下载并打开客户端，用官网账号登录。</li><li>在托盘菜单中选择线路，再选择「自动分流」或「全局代理」。</li>" +
     "<li>设备数量达到上限时，在<a href='/user/devices'>设备管理</a>中移除不用的设备。</li><li>套餐到期后，在客户端菜单中点击「官网续费」。</li></ol>"));
-app.MapGet("/user/shop", (string? token) => Shop(token, null));
+app.MapGet("/user/shop", (string? token, string? bought) => Shop(token, bought is not null && offers.TryGetValue(bought, out var o) ? $"已续费{o.Name}套餐" : null));
 app.MapPost("/user/shop", async (HttpContext c) =>
 {
     var form = await c.Request.ReadFormAsync(); var token = form["token"].ToString(); var file = Accounts();
@@ -170,7 +170,8 @@ app.MapPost("/user/shop", async (HttpContext c) =>
         state.Plans[a.Email] = new Plan { Money = plan.Money - offer.Price, Expire = start.AddDays(offer.Days) };
         Save();
     }
-    return Shop(token, $"已续费{offer.Name}套餐");
+    // Redirected, so that reloading the result does not buy again.
+    return Results.Redirect($"/user/shop?token={Uri.EscapeDataString(token)}&bought={form["plan"]}");
 });
 app.MapGet("/user/devices", (string? token) => Devices(token));
 app.MapPost("/user/devices", async (HttpContext c) =>
@@ -316,8 +317,9 @@ X509Certificate2 Certificate()
     var pfx = Data("server.pfx");
     if (!File.Exists(pfx) || !File.Exists(Data("ca.pem")))
     {
+        // A name of its own per data folder: Mono keeps trusted CAs by subject hash.
         using var caKey = RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=Quarirel Panel Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var caRequest = new CertificateRequest("CN=Quarirel Panel Test CA " + Guid.NewGuid().ToString("N")[..8], caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, true, 0, true));
         caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
         caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));

@@ -20,8 +20,10 @@ QUARIREL_PANEL_DATA=$data QUARIREL_PANEL_PORT=$port nohup dotnet "$here/bin/out/
 pid=$!; echo $pid >"$data/panel.pid"
 for i in $(seq 1 120); do
   if [ -f "$data/ca.pem" ] && curl -sf --cacert "$data/ca.pem" "https://localhost:$port/s.json" >/dev/null 2>&1; then
-    # Mono's TLS trusts the panel only once its test CA is in the user's store.
-    cert-sync --quiet --user "$data/ca.pem" >/dev/null
+    # Mono's TLS trusts the panel only once its test CA is in the user's store. cert-sync makes
+    # that store equal to the bundle, so the CAs already there (other data folders) go in too.
+    { cat "$HOME"/.config/.mono/new-certs/Trust/*.0 2>/dev/null || true; cat "$data/ca.pem"; } >"$data/trust.pem"
+    cert-sync --quiet --user "$data/trust.pem" >/dev/null
     echo "panel: https://localhost:$port (pid $pid, log $data/panel.log, CA $data/ca.pem trusted)"
     exit 0
   fi
