@@ -593,7 +593,8 @@ namespace Quarirel
                         string.Equals(previous.MainModule.FileName, executable, StringComparison.OrdinalIgnoreCase))
                     {
                         previous.Kill();
-                        if (!previous.WaitForExit(3000)) throw new IOException("Previous owned core did not exit");
+                        // Polled: Mono's timed WaitForExit gives up at once on a process it did not start.
+                        if (!SpinWait.SpinUntil(() => previous.HasExited, 3000)) throw new IOException("Previous owned core did not exit");
                         log.Write("core-recovery", "owned-core-identity-cleaned pid=" + identity.Pid);
                     }
                 }

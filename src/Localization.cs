@@ -114,7 +114,7 @@ namespace Quarirel
             ["套餐设备数量已满，请在官网管理设备或升级套餐"] = "Your plan's devices are all in use. Manage devices on the website or upgrade the plan.",
             ["子账号设备数量已达上限，请联系主账号持有人"] = "This sub-account's device limit is reached. Contact the main account holder.",
             ["子账号已停用，请联系主账号持有人"] = "This sub-account is disabled. Contact the main account holder.",
-            ["子账号已绑定其他设备，请联系主账号持有人"] = "This sub-account is bound to another device. Contact the main account holder.",
+            ["子账号已绑定其他设备，请联系主账号持有人"] = "This sub-account is bound to another device. Contact the main account holder.", ["此设备已被移出账号，请在官网管理设备"] = "This device was removed from the account. Manage devices on the website.",
             ["登录入口暂时无法连接，请稍后重试"] = "The sign-in service cannot be reached. Please try again later.", ["Enlink 缺失或解密失败"] = "The subscription link is missing or could not be decrypted",
             ["服务端重复签发同一订阅地址，本次更新已结束"] = "The server issued the same subscription link again; this update has stopped.",
             ["订阅解析失败：没有可用的 VLESS、Hy2 或 AnyTLS 节点"] = "Reading the subscription failed: no usable VLESS, Hy2 or AnyTLS servers",

@@ -195,6 +195,12 @@ app.MapPost("/user/devices", async (HttpContext c) =>
     return Results.Redirect("/user/devices?token=" + Uri.EscapeDataString(token));
 });
 
+// The node servers stand in as plain TCP listeners on the loopback ports their links name, so the
+// client's latency test (a TCP connect) reaches them; the core stand-in never dials them.
+foreach (var nodePort in Accounts().Accounts.SelectMany(a => a.Nodes).Select(l => Regex.Match(l, @"@127\.0\.0\.1:(\d+)")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).Distinct())
+    try { var node = new System.Net.Sockets.TcpListener(IPAddress.Loopback, nodePort); node.Start(); _ = Task.Run(async () => { while (true) (await node.AcceptTcpClientAsync()).Dispose(); }); }
+    catch (System.Net.Sockets.SocketException) { }
+
 Console.WriteLine($"Quarirel panel stand-in on {origin} (data {data}, CA {Data("ca.pem")})");
 app.Run();
 
