@@ -8,8 +8,12 @@ using Xunit;
 
 namespace Quarirel.Tests
 {
+    [Collection("ReleasePanel")]
     public class VersionCheckTests
     {
+        readonly ReleasePanelFixture panel;
+        public VersionCheckTests(ReleasePanelFixture panel) { this.panel = panel; }
+
         [Theory]
         [InlineData("3.2.0", "3.2.0.0", 0)]
         [InlineData("3.10.0", "3.9.9", 1)]
@@ -56,6 +60,24 @@ namespace Quarirel.Tests
                 transport.Answer = answer;
                 Assert.Null(await VersionCheck.Fetch(transport, CancellationToken.None, null));
             }
+        }
+
+        [Fact]
+        public async Task FetchesTheSignedReleaseFromThePanel()
+        {
+            var transport = new HttpTransport(); var url = panel.Newer + "/windows-client-info.json";
+            var offer = await VersionCheck.Fetch(transport, CancellationToken.None, url);
+            Assert.Equal(new[] { "99.0.0", panel.Newer + "/download", "99.0.0" }, new[] { offer.Version, offer.Url, offer.Portable.Version });
+            Assert.True(offer.Portable.Portable);
+            Assert.Null(offer.Installer);
+            Assert.Null(await VersionCheck.Fetch(transport, CancellationToken.None, panel.Same + "/windows-client-info.json"));
+            // The same info with one bit of the signature changed still offers the version, but no release.
+            var info = Validation.Json((await transport.Send(url, null, 1 << 20, 25, CancellationToken.None)).Body);
+            var signature = Convert.FromBase64String((string)info["portable"]["signature"]); signature[0] ^= 1;
+            info["portable"]["signature"] = Convert.ToBase64String(signature);
+            var tampered = await VersionCheck.Fetch(new Canned { Answer = () => new Reply { Status = 200, Body = Validation.Utf8.GetBytes(info.ToString()) } }, CancellationToken.None, null);
+            Assert.Equal("99.0.0", tampered.Version);
+            Assert.Null(tampered.Portable);
         }
     }
 }
