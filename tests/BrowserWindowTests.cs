@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -24,38 +25,46 @@ namespace Quarirel.Tests
         }
 
         [Fact]
-        public void RenewalPageLoadsAndClearsTheStatus()
+        public void RenewalPageFailsRefreshesAndGoesBack()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), site = "http://127.0.0.1:" + port;
             using (var server = new HttpListener())
             {
-                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                server.Start();
-                server.BeginGetContext(result =>
+                server.Prefixes.Add(site + "/");
+                AsyncCallback serve = null;
+                serve = result =>
                 {
-                    var context = server.EndGetContext(result);
-                    var page = Encoding.UTF8.GetBytes("<title>续费</title><h1>套餐续费</h1><p>token=" + context.Request.QueryString["token"] + "</p>");
+                    var context = server.EndGetContext(result); server.BeginGetContext(serve, null);
+                    var page = Encoding.UTF8.GetBytes("<title>续费</title><h1>" + context.Request.Url.AbsolutePath + "</h1><p>token=" + context.Request.QueryString["token"] + "</p>");
                     context.Response.ContentType = "text/html; charset=utf-8";
                     context.Response.OutputStream.Write(page, 0, page.Length);
                     context.Response.Close();
-                }, null);
-                string status = null, shown = null;
+                };
+                var statuses = new List<string>(); string shown = null; bool forward = false;
+                // One window does it all: Mono's WinForms resumes awaits only on the first UI thread of a run.
                 var ui = new Thread(() =>
                 {
-                    var window = new BrowserWindow(root, ExternalBrowser.Renewal("http://127.0.0.1:" + port, "t1"), "http://127.0.0.1:" + port);
+                    var window = new BrowserWindow(root, ExternalBrowser.Renewal(site, "t1"), site);
                     var timeout = new System.Windows.Forms.Timer { Interval = 20000 };
                     timeout.Tick += delegate { window.Close(); };
                     window.Shown += delegate
                     {
                         // The status label is the one in the button row; loading sets it, success clears it.
                         var label = (Label)Find(window, c => c is Label && c.Parent is FlowLayoutPanel);
+                        var view = (WebView2)Find(window, c => c is WebView2);
+                        Func<string, Button> button = text => (Button)Find(window, c => c is Button && c.Text == L.T(text));
                         label.TextChanged += delegate
                         {
-                            status = label.Text;
-                            if (status == L.T("正在加载…")) return;
-                            shown = Find(window, c => c is TextBox && c.Parent is WebView2).Text;
+                            if (label.Text == L.T("正在加载…")) return;
+                            statuses.Add(label.Text);
+                            // The server comes up and refresh loads the page; then a second page, and back to the first.
+                            if (statuses.Count == 1) { server.Start(); server.BeginGetContext(serve, null); button("刷新").PerformClick(); return; }
+                            if (statuses.Count == 2) { view.CoreWebView2.Navigate(site + "/next"); return; }
+                            if (statuses.Count == 3) { button("后退").PerformClick(); return; }
+                            shown = Find(view, c => c is TextBox).Text;
+                            forward = button("前进").Enabled;
                             window.Close();
                         };
                         timeout.Start();
@@ -66,9 +75,10 @@ namespace Quarirel.Tests
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
                 Assert.True(ui.Join(30000));
-                Assert.Equal("", status);
-                Assert.Contains("套餐续费", shown);
+                Assert.Equal(new[] { L.T("页面加载失败，请检查网络后点击刷新。"), "", "", "" }, statuses);
+                Assert.Contains("/user/shop", shown);
                 Assert.Contains("token=t1", shown);
+                Assert.True(forward);
             }
             Directory.Delete(root, true);
         }

@@ -58,11 +58,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong id) { Uri = uri; NavigationId = id; }
+        internal CoreWebView2NavigationStartingEventArgs(string uri, ulong id, bool user) { Uri = uri; NavigationId = id; IsUserInitiated = user; }
         public string Uri { get; }
         public ulong NavigationId { get; }
-        /// <summary>Always false: nothing in the text view can be clicked to navigate.</summary>
-        public bool IsUserInitiated { get { return false; } }
+        /// <summary>True when the user clicked a link or a form button on the page.</summary>
+        public bool IsUserInitiated { get; }
         public bool Cancel { get; set; }
     }
 

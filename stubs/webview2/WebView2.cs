@@ -1,5 +1,5 @@
 // Stands in for the WebView2 WinForms control (Microsoft.Web.WebView2.WinForms) off Windows,
-// where there is no WebView2 runtime: the page is shown as plain text in a read-only box.
+// where there is no WebView2 runtime: the page is shown as text in a read-only box, links in brackets.
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
