@@ -184,8 +184,9 @@ namespace Quarirel
                     stage("tun-failed");
                     log.Write("proxy-start-error", "id=" + id + "\n" + ex);
                     // Cleanup errors are swallowed, so the original start failure is what
-                    // propagates.
+                    // propagates. A reused session is gone with the helper, so it no longer counts.
                     if (TunHostClient.Running) { try { await StopTunHelper(id); } catch { } }
+                    tunRunning = false; Port = 0;
                     throw;
                 }
             }

@@ -55,7 +55,7 @@ namespace Quarirel {
                 ["stage"] = resolver.Success && BootstrapFailure.IsMatch(line)
                     ? "resolver-host-lookup" : "dns-query",
                 // Do not persist DNS server IPs from user guidance or imports.
-                ["resolver"] = resolver.Success ? resolver.Groups["host"].Value : null,
+                ["resolver"] = resolver.Success ? resolver.Groups["host"].Value : JValue.CreateNull(),
                 ["timeout"] = line.IndexOf("timeout", StringComparison.OrdinalIgnoreCase) >= 0
                     || line.IndexOf("deadline exceeded", StringComparison.OrdinalIgnoreCase) >= 0
             };

@@ -34,14 +34,15 @@ namespace Quarirel {
     static extern IntPtr GlobalFree(IntPtr value);
 
     /// <summary>
-    /// All members share offset 0; the long keeps the union 8 bytes wide in a 32-bit process too,
-    /// so the Option stride matches the native array.
+    /// All members share offset 0; the FILETIME keeps the union 8 bytes wide with 4-byte
+    /// alignment, as in the native union, so Option is 12 bytes in a 32-bit process and 16 in a
+    /// 64-bit one.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     struct Value {
       [FieldOffset(0)] public int Number;
       [FieldOffset(0)] public IntPtr Text;
-      [FieldOffset(0)] public long Time;
+      [FieldOffset(0)] public System.Runtime.InteropServices.ComTypes.FILETIME Time;
     }
     [StructLayout(LayoutKind.Sequential)]
     struct Option {

@@ -93,7 +93,7 @@ namespace Quarirel {
 			// Quit cancels lifetime, which ends the startup wait; that cancellation is expected
 			// only while exiting.
 			if(controller.Session==null)ShowLogin();else{try{await startupWait;}catch(OperationCanceledException)when(exiting){return;}
-				if(windowsStartup&&!exiting)await Safe(controller.ConnectOnStartup);await domains;await rules;if(!exiting&&controller.Session!=null)await controller.Update(controller.Session.Email,controller.Session.Password,true,false);}
+				if(windowsStartup&&!exiting)await Safe(controller.ConnectOnStartup);await domains;await rules;if(!exiting&&controller.Session!=null)await Safe(()=>controller.Update(controller.Session.Email,controller.Session.Password,true,false));}
 			// The health and subscription timers start only after startup work finishes, so their
 			// ticks never overlap it.
 			await Task.WhenAll(domains,rules,version);if(!exiting){health.Start();ResetSubscriptionSchedule(controller.Session?.Email);subscriptionRefresh.Start();}

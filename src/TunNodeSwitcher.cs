@@ -56,6 +56,7 @@ namespace Quarirel
 
         internal async Task Switch(string previous, string target, CancellationToken token)
         {
+            var requested = false;
             try
             {
                 using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(token))
@@ -64,6 +65,7 @@ namespace Quarirel
                     // Fails before any change if the selection is not the expected previous node.
                     await Confirm(previous, deadline.Token);
                     trace("select-request");
+                    requested = true;
                     await call("PUT", "proxies/Quarirel", new JObject { ["name"] = target }, deadline.Token);
                     await Confirm(target, deadline.Token);
                     trace("selection-confirmed");
@@ -104,7 +106,9 @@ namespace Quarirel
                     trace("rollback-request");
                     using (var deadline = new CancellationTokenSource(reconcileBudget))
                     {
-                        await call("PUT", "proxies/Quarirel", new JObject { ["name"] = previous }, deadline.Token);
+                        // A switch that failed before asking for the change puts nothing back; it
+                        // only checks that the previous node is still selected.
+                        if (requested) await call("PUT", "proxies/Quarirel", new JObject { ["name"] = previous }, deadline.Token);
                         await Confirm(previous, deadline.Token);
                         await Clean(deadline.Token);
                         restored = true;
