@@ -43,7 +43,7 @@ public sealed class Api {
     internal string? LastLoginOrigin { get; private set; }
 
     internal ClientLogUpload CreateLogUpload(DataStore store, Session? session, string fallback) {
-        string origin = session?.Origin ?? (string?)lastAttemptedLoginOrigin ?? fallback;
+        string origin = session?.Origin ?? lastAttemptedLoginOrigin ?? fallback;
         JToken? tokenValue = session?.Login["token"];
         string? token = tokenValue?.Type == JTokenType.String ? (string)tokenValue : null;
         return new ClientLogUpload(transport, store, origin, token, this.logRetryAfter);

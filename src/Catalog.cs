@@ -111,7 +111,7 @@ namespace Quarirel
                     // itself gives.
                     LastRulesSuccess = time; RuleStatus = "缓存规则"; nextRules = DateTimeOffset.UtcNow.AddHours(Rules.Hours); return true;
                 }
-                catch (OperationCanceledException) { throw; } catch (Exception exception) { RuleStatus = "最近检查失败，继续使用本地规则"; log?.Write("rules-refresh", new JObject { ["http_status"] = (JToken)httpStatus, ["error"] = NetworkDiagnostics.Failure(exception) }.ToString()); return false; }
+                catch (OperationCanceledException) { throw; } catch (Exception exception) { RuleStatus = "最近检查失败，继续使用本地规则"; log?.Write("rules-refresh", new JObject { ["http_status"] = httpStatus, ["error"] = NetworkDiagnostics.Failure(exception) }.ToString()); return false; }
             }
             finally { rulesGate.Release(); RulesChanged?.Invoke(); }
         }

@@ -816,7 +816,7 @@ namespace Quarirel
                     ["local_connect_timeout"] = localConnectTimeout
                 }.ToString());
                 return localConnectTimeout
-                    ? (ClientFailure)new CoreApiConnectTimeout()
+                    ? new CoreApiConnectTimeout()
                     : new ClientFailure("核心启动等待超时，请稍后重试", false, false);
             };
             using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(token))

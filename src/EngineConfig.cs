@@ -11,7 +11,7 @@ namespace Quarirel
         public static JObject Build(Node node, ConnectionMode mode, RuleSet rules, string[] custom, int port)
         {
             // Clone so that renaming the entry never alters the node's own Proxy object.
-            var p = (JObject)((JToken)node.Proxy).DeepClone();
+            var p = (JObject)node.Proxy.DeepClone();
             p["name"] = "QuarirelNode";
             var rule = new JArray();
             var policy = new JObject();
@@ -32,7 +32,7 @@ namespace Quarirel
                 foreach (var d in customDomainSet)
                 {
                     rule.Add("DOMAIN-SUFFIX," + d + ",Quarirel");
-                    policy["+." + d] = ((JToken)proxyNameservers).DeepClone();
+                    policy["+." + d] = proxyNameservers.DeepClone();
                 }
                 foreach (var r in clean.Where(entry => !customDomainSet.Contains(entry)))
                 {
@@ -48,7 +48,7 @@ namespace Quarirel
                     // A direct domain under a custom suffix keeps the proxy resolvers set above
                     // instead of the backup ones.
                     if (!Validation.UnderAnySuffix(d, customDomainSet))
-                        policy["+." + d] = ((JToken)backupNameservers).DeepClone();
+                        policy["+." + d] = backupNameservers.DeepClone();
                 }
                 foreach (var c in new[]{"0.0.0.0/8","10.0.0.0/8","100.64.0.0/10","127.0.0.0/8","169.254.0.0/16","172.16.0.0/12","192.168.0.0/16",
                                  "224.0.0.0/4","::/128","::1/128","fc00::/7","fe80::/10","ff00::/8"}
@@ -60,7 +60,7 @@ namespace Quarirel
                     if (!Validation.UnderAnySuffix(d, directDomainSet))
                     {
                         rule.Add("DOMAIN-SUFFIX," + d + ",Quarirel");
-                        policy["+." + d] = ((JToken)proxyNameservers).DeepClone();
+                        policy["+." + d] = proxyNameservers.DeepClone();
                     }
                 // The catch-all must stay last; in automatic mode unmatched traffic goes direct.
                 rule.Add("MATCH,DIRECT");
@@ -73,9 +73,9 @@ namespace Quarirel
                 ["dns"]=new JObject{
                     ["enable"]=true,["ipv6"]=false,["enhanced-mode"]="redir-host",["use-hosts"]=true,
                     ["default-nameserver"]=new JArray(new[]{ "223.5.5.5", "119.29.29.29" }.Concat(rules.DnsBackup)),
-                    ["proxy-server-nameserver"]=((JToken)backupNameservers).DeepClone(),
+                    ["proxy-server-nameserver"]=backupNameservers.DeepClone(),
                     // Outside automatic mode, queries without an explicit policy are resolved through the proxy.
-                    ["nameserver"] = mode != ConnectionMode.Automatic ? ((JToken)proxyNameservers).DeepClone() : ((JToken)backupNameservers).DeepClone(),
+                    ["nameserver"] = mode != ConnectionMode.Automatic ? proxyNameservers.DeepClone() : backupNameservers.DeepClone(),
                     ["nameserver-policy"]=policy },
                 ["tun"]=new JObject{["enable"]=false}
             };
@@ -96,7 +96,7 @@ namespace Quarirel
             // The selected node leads the pool and wins over any later node with the same Id. A
             // null list counts as empty.
             var pool = new[] { selected }.Concat(nodes ?? new Node[0]).GroupBy(n => n.Id).Select(g => g.First()).ToArray();
-            config["proxies"] = new JArray(pool.Select(n => { var p = (JObject)((JToken)n.Proxy).DeepClone();
+            config["proxies"] = new JArray(pool.Select(n => { var p = (JObject)n.Proxy.DeepClone();
                 p["name"] = ProxyName(n); return p; }));
             // Index 0 is the single "Quarirel" group created by Build.
             config["proxy-groups"][0]["proxies"] = new JArray(pool.Select(ProxyName));
@@ -113,7 +113,7 @@ namespace Quarirel
             // by an empty list.
             var first = pool.FirstOrDefault() ?? new Node { Proxy = new JObject() };
             var config = Build(first, ConnectionMode.Automatic, rules, custom, port);
-            config["proxies"] = new JArray(pool.Select(n => { var p = (JObject)((JToken)n.Proxy).DeepClone();
+            config["proxies"] = new JArray(pool.Select(n => { var p = (JObject)n.Proxy.DeepClone();
                 p["name"] = ProxyName(n); return p; }));
             // REJECT heads each selector until SetActiveConfiguration reorders them.
             config["proxy-groups"] = new JArray(new object[]{

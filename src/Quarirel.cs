@@ -463,7 +463,7 @@ namespace Quarirel {
       // Clear the host bits so the rule and the UI present the network address.
       var b=ip.GetAddressBytes();
       for(var i=0;i<b.Length;i++){var used=Math.Max(0,Math.Min(8,n-i*8));b[i]=(byte)(b[i]&(0xFF<<(8-used)));}
-      return new IPAddress(b)?.ToString()+"/"+n;
+      return new IPAddress(b).ToString()+"/"+n;
     }
     /// <summary>
     /// Matches on a label boundary only, so badexample.com is not under example.com. Comparison is

@@ -177,7 +177,7 @@ namespace Quarirel
                         }
                         Node first = NodeParser.Parse((string)request["uri"]);
                         // Without "uris", the pool is just the requested node.
-                        Node[] pool = ((JArray)(request["uris"] as JArray ?? new JArray(first.Uri))).Values<string>().Select(NodeParser.Parse).ToArray();
+                        Node[] pool = (request["uris"] as JArray ?? new JArray(first.Uri)).Values<string>().Select(NodeParser.Parse).ToArray();
                         await Start(first, pool, token);
                         return new JObject { ["port"] = port };
                     case "switch":
