@@ -45,7 +45,7 @@ namespace Quarirel {
 
     internal sealed class CoreApiConnectTimeout : ClientFailure {
         internal CoreApiConnectTimeout()
-            : base("本机连接代理核心超时，请上传日志联系支持", false, false) { }
+            : base(Core.LocalCoreConnectionTimeout, false, false) { }
     }
 
     internal sealed class LoopbackUnavailable : ClientFailure {

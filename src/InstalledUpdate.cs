@@ -212,7 +212,7 @@ namespace Quarirel
                 log = new EncryptedLog(new DataStore(args[5]));
                 var manifest = new FileInfo(Path.Combine(stage, ManifestName));
                 // Strict input: never parse an unbounded manifest.
-                if (manifest.Length > 16384) return 2;
+                if (manifest.Length > InstallerRelease.MetadataLimit) return 2;
                 var release = InstallerRelease.Read(
                     Validation.Json(File.ReadAllBytes(manifest.FullName)),
                     Environment.OSVersion.Version.ToString(), "x86_64", null, portable);

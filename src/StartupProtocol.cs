@@ -300,7 +300,7 @@ namespace Quarirel {
       this.keyPath = keyPath;
       // The path is quoted so spaces in it survive the Run command line.
       legacyCommand = "\"" + Path.GetFullPath(executable) + "\"";
-      command = legacyCommand + " --windows-startup";
+      command = legacyCommand + " " + LaunchArgument;
     }
 
     public bool Enabled {
