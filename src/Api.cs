@@ -95,7 +95,7 @@ public sealed class Api {
         } catch {
             DeviceSuffix = null;
         }
-        JObject p = new JObject {
+        JObject payload = new JObject {
             ["email"] = email,
             ["passwd"] = password,
             ["device"] = deviceReport
@@ -120,7 +120,7 @@ public sealed class Api {
                 try {
                     lastAttemptedLoginOrigin = origin;
                     Reply loginReply = await transport.SendJson(
-                        $"{origin}/api/v2/login", p, 8388608, 10,
+                        $"{origin}/api/v2/login", payload, 8388608, 10,
                         token).ConfigureAwait(false);
                     LastLoginOrigin = origin;
                     JObject? parsedReply = null;
@@ -289,9 +289,9 @@ public sealed class Api {
             ["stage"] = "begin"
         };
         log?.Write("subscription-request", trace.ToString());
-        Reply r;
+        Reply reply;
         try {
-            r = await transport.Send(link, null, 8388608, 25,
+            reply = await transport.Send(link, null, 8388608, 25,
                 token).ConfigureAwait(false);
         } catch (Exception ex) when (ex is IOException
                 || ex is HttpRequestException) {
@@ -308,32 +308,32 @@ public sealed class Api {
                 ? "subscription-result" : "subscription-request",
                 trace.ToString());
         }
-        ClientFailure? returned = null;
-        if (r.Status == 403) {
+        ClientFailure? reject = null;
+        if (reply.Status == 403) {
             JObject? parsed = null;
-            try { parsed = Validation.Json(r.Body); } catch { }
-            returned = DeviceErrors.Parse(parsed);
+            try { parsed = Validation.Json(reply.Body); } catch { }
+            reject = DeviceErrors.Parse(parsed);
         }
         log?.Write("subscription-http", new JObject {
             ["operation_id"] = operationId,
-            ["reject_code"] = returned?.DeviceCode,
-            ["http_status"] = r.Status,
-            ["response_bytes"] = r.Body?.Length,
-            ["transport"] = r.Diagnostics
+            ["reject_code"] = reject?.DeviceCode,
+            ["http_status"] = reply.Status,
+            ["response_bytes"] = reply.Body?.Length,
+            ["transport"] = reply.Diagnostics
         }.ToString());
-        if (returned != null) throw returned;
-        if (r.Status == 429) throw ClientFailure.RateLimit();
-        if (r.Status == 410) throw new SubscriptionExpiredException();
-        if (r.Status < 200 || r.Status >= 300)
-            throw new ClientFailure("订阅请求失败（HTTP " + r.Status + "）");
+        if (reject != null) throw reject;
+        if (reply.Status == 429) throw ClientFailure.RateLimit();
+        if (reply.Status == 410) throw new SubscriptionExpiredException();
+        if (reply.Status < 200 || reply.Status >= 300)
+            throw new ClientFailure("订阅请求失败（HTTP " + reply.Status + "）");
         try {
-            int ignored;
-            List<Node> nodes = NodeParser.Subscription(r.Body, out ignored);
+            int skipped;
+            List<Node> nodes = NodeParser.Subscription(reply.Body, out skipped);
             log?.Write("subscription-result", new JObject {
                 ["operation_id"] = operationId,
                 ["result"] = "parsed",
                 ["accepted"] = nodes.Count,
-                ["skipped"] = ignored
+                ["skipped"] = skipped
             }.ToString());
             return nodes;
         } catch (Exception ex) when (ex is FormatException
