@@ -41,8 +41,8 @@ namespace Quarirel
                 // The label wraps inside the row instead of widening it. Max(1, …) keeps the width
                 // positive when narrow, and a height of 0 leaves it unbounded.
                 top.SizeChanged += delegate { pageStatus.MaximumSize = new System.Drawing.Size(Math.Max(1, top.ClientSize.Width - top.Padding.Horizontal - pageStatus.Margin.Horizontal), 0); };
-                Button website2 = Ui.Button("网页续费", L.Chinese ? 145 : 170);
-                website2.Click += delegate { try { ExternalBrowser.Open(ExternalBrowser.Website(website)); Close(); } catch { pageStatus.Text = L.T("无法打开默认浏览器"); } };
+                Button renewOnWebsite = Ui.Button("网页续费", L.Chinese ? 145 : 170);
+                renewOnWebsite.Click += delegate { try { ExternalBrowser.Open(ExternalBrowser.Website(website)); Close(); } catch { pageStatus.Text = L.T("无法打开默认浏览器"); } };
                 back.Enabled = forward.Enabled = false;
                 // With a renewal notice no page is ever loaded, so there is no timer and
                 // StartPageLoadTimer does nothing.
@@ -57,7 +57,7 @@ namespace Quarirel
                 back.Click += delegate { if (view.CoreWebView2 != null && view.CoreWebView2.CanGoBack) view.CoreWebView2.GoBack(); };
                 forward.Click += delegate { if (view.CoreWebView2 != null && view.CoreWebView2.CanGoForward) view.CoreWebView2.GoForward(); };
                 refresh.Click += async delegate { await RefreshPage(); };
-                top.Controls.AddRange(new Control[] { back, forward, refresh, website2, pageStatus });
+                top.Controls.AddRange(new Control[] { back, forward, refresh, renewOnWebsite, pageStatus });
                 layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                 layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
                 layout.Controls.Add(top, 0, 0); layout.Controls.Add(viewHost, 0, 1);

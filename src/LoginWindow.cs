@@ -51,11 +51,11 @@ namespace Quarirel
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            var theme = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(16, 14, 16, 0), Margin = Padding.Empty };
+            var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(16, 14, 16, 0), Margin = Padding.Empty };
             source = Ui.Button("H", 36);
             source.MinimumSize = new Size(36, 30);
             source.TabStop = false;
-            theme.Controls.Add(source);
+            toolbar.Controls.Add(source);
             var viewport = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Margin = Padding.Empty };
             var fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, Padding = new Padding(44, 18, 44, 24), Margin = Padding.Empty };
             fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -115,7 +115,7 @@ namespace Quarirel
             foreach (Control field in fields.Controls) fields.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
             viewport.Controls.Add(fields);
-            layout.Controls.Add(theme, 0, 0);
+            layout.Controls.Add(toolbar, 0, 0);
             layout.Controls.Add(viewport, 0, 1);
             Controls.Add(layout);
             Action fitText = () =>

@@ -25,7 +25,7 @@ namespace Quarirel {
 		},login=new ToolStripMenuItem
 		{
 			Text=L.T("登录…")
-		},connect=new ToolStripMenuItem
+		},stopProxy=new ToolStripMenuItem
 		{
 			Text=L.T("停止代理"),ShortcutKeys=Keys.Control|Keys.T
 		},retryLoopback=new ToolStripMenuItem
@@ -116,9 +116,9 @@ namespace Quarirel {
 
 		void BuildMenu() {
 			menu.Font=new Font("Microsoft YaHei UI",10);menu.ShowImageMargin=false;menu.ShowCheckMargin=true;menu.Renderer=new TrayMenuRenderer(true);menu.Padding=new Padding(6);menu.ShowItemToolTips=true;
-			login.Click+=(s,e)=>ShowLogin();connect.Click+=async(s,e)=>await Safe(controller.Disconnect);
+			login.Click+=(s,e)=>ShowLogin();stopProxy.Click+=async(s,e)=>await Safe(controller.Disconnect);
 			retryLoopback.Text=L.T("重试连接");retryLoopback.Click+=async(s,e)=>await Safe(controller.RetryLoopback);
-			menu.Items.AddRange(new ToolStripItem[] { status,login,connect,retryLoopback,new ToolStripSeparator() });
+			menu.Items.AddRange(new ToolStripItem[] { status,login,stopProxy,retryLoopback,new ToolStripSeparator() });
 			for(var i=0;i<3;i++) {
 				var mode=(ConnectionMode)i;var item=new ToolStripMenuItem(L.Mode(mode));modes[i]=item;
 				item.Click+=async(s,e)=>await Safe(()=>controller.ChangeMode(mode));menu.Items.Add(item);
@@ -157,10 +157,10 @@ namespace Quarirel {
 		void Changed() {
 			if(exiting||dispatcher.IsDisposed)return;var busy=controller.Busy||probing;var session=controller.Session;
 			status.Text=L.T("河对岸云服务")+" v"+Product.Version+"  ·  "+State();status.ToolTipText="v"+Product.Version+(controller.RenewalOpen?" · "+L.T("关闭续费窗口后方可开启 TUN 模式"):"");
-			// The connect item reads "stop proxy", so it is checked when no mode is requested. It
+			// The stop-proxy item is checked when no mode is requested. It
 			// stays enabled during recovery even while busy. displayMode is null without a session
 			// or plan, so no mode is checked.
-			login.Visible=session==null;login.Enabled=!controller.Busy;connect.Checked=!controller.ModeRequested;connect.Enabled=!busy||controller.Recovering;retryLoopback.Visible=controller.CanRetryLoopback;retryLoopback.Enabled=!busy&&!controller.RenewalOpen;ConnectionMode? displayMode=session?.NoPlan==false?(controller.Connected?controller.Mode:controller.RequestedMode):null;
+			login.Visible=session==null;login.Enabled=!controller.Busy;stopProxy.Checked=!controller.ModeRequested;stopProxy.Enabled=!busy||controller.Recovering;retryLoopback.Visible=controller.CanRetryLoopback;retryLoopback.Enabled=!busy&&!controller.RenewalOpen;ConnectionMode? displayMode=session?.NoPlan==false?(controller.Connected?controller.Mode:controller.RequestedMode):null;
 			for(var i=0;i<3;i++){modes[i].Checked=displayMode==(ConnectionMode)i;modes[i].Enabled=!busy&&session!=null&&!session.NoPlan&&controller.Selected!=null&&controller.ModeAllowed((ConnectionMode)i);}
 			update.Text=L.T(controller.Busy?(controller.Status=="正在切换线路…"||controller.Status=="正在连接…"?controller.Status:"正在更新线路…"):"更新服务器线路");update.Enabled=!busy&&!controller.RenewalOpen&&session!=null;copy.Enabled=controller.Connected&&core.Port>0&&!controller.Busy;
 			logout.Visible=session!=null;
@@ -282,8 +282,8 @@ namespace Quarirel {
 			Func<IProgress<int>,CancellationToken,Task> install=null;var release=InstalledUpdate.SelectRelease(offer);
 			// Cancels when the update window or the app cancels. Failures during cancel or exit
 			// are logged and swallowed; others reach the update window.
-			if(release!=null)install=async(progress,cancel)=>{using(var token=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token,cancel)){
-				try{await InstalledUpdate.StageAndExit(release,controller.Store.Root,progress,Quit,token.Token,log);}catch(Exception ex)when(cancel.IsCancellationRequested||exiting){log.Write("client-upgrade","cancelled "+ex.GetType().Name);return;}catch(Exception ex){log.Write("client-upgrade",ex.ToString());throw;}
+			if(release!=null)install=async(progress,cancel)=>{using(var linked=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token,cancel)){
+				try{await InstalledUpdate.StageAndExit(release,controller.Store.Root,progress,Quit,linked.Token,log);}catch(Exception ex)when(cancel.IsCancellationRequested||exiting){log.Write("client-upgrade","cancelled "+ex.GetType().Name);return;}catch(Exception ex){log.Write("client-upgrade",ex.ToString());throw;}
 			}};
 			updateWindow=new UpdateWindow(offer,install);updateWindow.Show();
 		}
@@ -312,7 +312,7 @@ namespace Quarirel {
 			// focused control never receives Ctrl+T/E/,/Q.
 			if(message.Msg!=0x100||Control.ModifierKeys!=Keys.Control)return false;Keys key=(Keys)message.WParam.ToInt32();
 			// Safe is not awaited; it catches and reports its own failures.
-			if(key==Keys.T){if(connect.Enabled)Safe(()=>controller.Disconnect("user-shortcut"));return true;}
+			if(key==Keys.T){if(stopProxy.Enabled)Safe(()=>controller.Disconnect("user-shortcut"));return true;}
 			if(key==Keys.E){CopyProxy();return true;}if(key==Keys.Oemcomma){ShowSettings();return true;}if(key==Keys.Q){Quit();return true;}return false;
 		}
 		/// <summary>
