@@ -66,7 +66,7 @@ namespace Quarirel
         // Priority records get their own byte budget before the general diagnostics fill the rest.
         internal string Snapshot(string activeTunLogs, string activePriority = null, JObject currentState = null)
         {
-            string oldLogs = EncryptedLogExport.ReadSnapshots(store, new[] { "diagnostics.previous.enc", "diagnostics.enc" }).ToString();
+            string mainLogs = EncryptedLogExport.ReadSnapshots(store, new[] { "diagnostics.previous.enc", "diagnostics.enc" }).ToString();
             string tunLogs = string.IsNullOrWhiteSpace(activeTunLogs)
                 ? EncryptedLogExport.ReadSnapshots(store, new[] { "tun-diagnostics.enc" }).ToString() : activeTunLogs;
             var priorityLogs = EncryptedLogExport.ReadSnapshots(store, new[] { "diagnostics-priority.previous.enc", "diagnostics-priority.enc" });
@@ -75,7 +75,7 @@ namespace Quarirel
             // The state record is added only when some log exists, so with no logs the snapshot
             // stays empty and Send refuses it. Appended last, it is the newest priority line and
             // is considered first.
-            if (currentState != null && (oldLogs.Length > 0 || tunLogs.Length > 0 || priorityLogs.Length > 0 || priorityTunLogs.Length > 0))
+            if (currentState != null && (mainLogs.Length > 0 || tunLogs.Length > 0 || priorityLogs.Length > 0 || priorityTunLogs.Length > 0))
                 priorityLogs.Append(EncryptedLog.EncryptEntry("upload-proxy-state", currentState.ToString(Newtonsoft.Json.Formatting.None)));
             // Shared by both selections, so a line already taken as priority is not counted or
             // sent again in the primary part.
@@ -83,7 +83,7 @@ namespace Quarirel
             string priority = SelectRecent(priorityLogs.ToString(), priorityTunLogs, PriorityBytes, seen);
             // The minus one pays for the newline joining the two parts. With 10000 characters of
             // priority, the primary budget is 131072 - 10000 - 1 = 121071.
-            string primary = SelectRecent(oldLogs, tunLogs, MaxLogBytes - priority.Length - 1, seen);
+            string primary = SelectRecent(mainLogs, tunLogs, MaxLogBytes - priority.Length - 1, seen);
             return primary.Length == 0 || priority.Length == 0 ? primary + priority : primary + "\n" + priority;
         }
 

@@ -1028,8 +1028,8 @@ namespace Quarirel
         /// </summary>
         async Task ConfirmPaused(CancellationToken token)
         {
-            var mode = await ControlRequest("GET", "configs", null, token, null, 8388608);
-            if ((string)mode["mode"] != "global") throw new IOException("Core pause mode mismatch");
+            var response = await ControlRequest("GET", "configs", null, token, null, 8388608);
+            if ((string)response["mode"] != "global") throw new IOException("Core pause mode mismatch");
             foreach (var group in new[] { "GLOBAL", "Quarirel", "QuarirelDns" })
                 await ConfirmGroup(group, "REJECT", token);
         }
@@ -1736,7 +1736,7 @@ namespace Quarirel
                     }
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-                catch (FastSwitchFailure q) when (q.OriginalUsable) { throw; }
+                catch (FastSwitchFailure switchFailure) when (switchFailure.OriginalUsable) { throw; }
                 catch (Exception queryFailure) { log.Write("tun-switch-client-query", queryFailure.ToString()); }
                 trace("restart-required");
                 throw new FastSwitchFailure(false, failure);

@@ -116,12 +116,12 @@ namespace Quarirel
         {
             // The marker is written first so LoadSession returns null even if a delete fails.
             // Every step runs regardless, and the last failure is rethrown.
-            Exception unsafeException = null;
-            try { Write("account.revoked", new byte[] { 1 }); } catch (Exception ex) { unsafeException = ex; }
-            try { Delete("account.bin"); } catch (Exception ex) { unsafeException = ex; }
-            try { Delete("nodes.bin"); } catch (Exception ex) { unsafeException = ex; }
-            if (unsafeException != null)
-                throw new IOException("账户本地撤销操作未完整完成", unsafeException);
+            Exception lastFailure = null;
+            try { Write("account.revoked", new byte[] { 1 }); } catch (Exception ex) { lastFailure = ex; }
+            try { Delete("account.bin"); } catch (Exception ex) { lastFailure = ex; }
+            try { Delete("nodes.bin"); } catch (Exception ex) { lastFailure = ex; }
+            if (lastFailure != null)
+                throw new IOException("账户本地撤销操作未完整完成", lastFailure);
         }
     }
 }

@@ -118,11 +118,11 @@ namespace Quarirel
             // Logging never throws to the caller. Until addresses are registered, non-core content
             // is written unmasked.
             try {
-                var addresses = Volatile.Read(ref nodeAddressPattern);
+                var addressPattern = Volatile.Read(ref nodeAddressPattern);
                 if (category == "core" || category == "core-error" || category == "tun-core" ||
                     category == "core-config-check")
-                    content = MihomoLog.Sanitize(content, addresses, MaskNodeAddress);
-                else if (addresses != null && content != null) content = addresses.Replace(content, MaskNodeAddress);
+                    content = MihomoLog.Sanitize(content, addressPattern, MaskNodeAddress);
+                else if (addressPattern != null && content != null) content = addressPattern.Replace(content, MaskNodeAddress);
                 WriteRecord(category, content);
             } catch {}
         }

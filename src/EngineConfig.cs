@@ -66,7 +66,7 @@ namespace Quarirel
                 rule.Add("MATCH,DIRECT");
             }
             else rule.Add("MATCH,Quarirel");
-            var n = new JObject{
+            var config = new JObject{
                 ["mixed-port"]=port,["bind-address"]="127.0.0.1",["allow-lan"]=false,["mode"]="rule",["log-level"]="info",["ipv6"]=false,
                 ["profile"]=new JObject{["store-selected"]=false,["store-fake-ip"]=false},
                 ["proxies"]=new JArray(p),["proxy-groups"]=new JArray(new JObject{["name"]="Quarirel",["type"]="select",["proxies"]=new JArray("QuarirelNode")}),["rules"]=rule,
@@ -81,10 +81,10 @@ namespace Quarirel
             };
             // Only tunnel mode turns on IPv6, fake-ip DNS and the device; the other modes keep the
             // tunnel disabled.
-            if(mode==ConnectionMode.Tun){ n["ipv6"]=true; n["dns"]["enhanced-mode"]="fake-ip"; n["dns"]["fake-ip-range"]="198.18.0.1/16";
-                n["tun"]=new JObject{["enable"]=true,["device"]="QuarirelTun",["stack"]="gvisor",["auto-route"]=true,["auto-detect-interface"]=true,
+            if(mode==ConnectionMode.Tun){ config["ipv6"]=true; config["dns"]["enhanced-mode"]="fake-ip"; config["dns"]["fake-ip-range"]="198.18.0.1/16";
+                config["tun"]=new JObject{["enable"]=true,["device"]="QuarirelTun",["stack"]="gvisor",["auto-route"]=true,["auto-detect-interface"]=true,
                     ["strict-route"]=true,["dns-hijack"]=new JArray("any:53"),["inet6-address"]=new JArray("fdfe:dcba:9876::1/126"),["mtu"]=1500}; }
-            return n;
+            return config;
         }
 
         internal static string ProxyName(Node node) { return "QuarirelNode-" + node.Id; }

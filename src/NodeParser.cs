@@ -104,7 +104,7 @@ namespace Quarirel
                     var ports = query["mport"] ?? query["ports"];
                     // "443,1000-2000" is accepted. Every port must be 1 to 65535, and the low end
                     // must not exceed the high end.
-                    if (!string.IsNullOrEmpty(ports)) { foreach (var range in ports.Split(',')) { var parts = range.Split('-'); if (parts.Length > 2 || parts.Any(p0 => !int.TryParse(p0, out var value) || value < 1 || value > 65535) || (parts.Length == 2 && int.Parse(parts[0]) > int.Parse(parts[1]))) throw new FormatException("Hy2 端口范围无效"); } p["ports"] = ports; }
+                    if (!string.IsNullOrEmpty(ports)) { foreach (var range in ports.Split(',')) { var parts = range.Split('-'); if (parts.Length > 2 || parts.Any(part => !int.TryParse(part, out var value) || value < 1 || value > 65535) || (parts.Length == 2 && int.Parse(parts[0]) > int.Parse(parts[1]))) throw new FormatException("Hy2 端口范围无效"); } p["ports"] = ports; }
                 }
                 else if (query["fp"] != null) p["client-fingerprint"] = query["fp"];
             }

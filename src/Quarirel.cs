@@ -508,27 +508,27 @@ namespace Quarirel {
     }
     public static DomainConfig Parse(byte[] bytes) {
       if (bytes.Length > 262144) throw new FormatException("域名配置超过上限");
-      var d = Validation.Json(bytes);
-      var origins = d["oU"] as JArray;
+      var json = Validation.Json(bytes);
+      var origins = json["oU"] as JArray;
       if (origins == null || origins.Count == 0 || origins.Count > 32) throw new FormatException("oU 必须是 1–32 个入口");
-      var rules=d["rU"];
+      var rules=json["rU"];
       // A missing or null rU falls back to Product.RulesUrl; a present one must be HTTPS.
       if (rules != null && rules.Type != JTokenType.String && rules.Type != JTokenType.Null) throw new FormatException("rU 必须是 HTTPS 地址");
       // A malformed Windows version URL is ignored rather than invalidating
       // the otherwise usable account, protocol and fallback origins.
-      var w = d["wv"] as JValue;
+      var windowsVersion = json["wv"] as JValue;
       string windowsVersionUrl = null;
-      if (w?.Type == JTokenType.String) {
-        try { windowsVersionUrl = Validation.Url((string)d["wv"], true).AbsoluteUri; }
+      if (windowsVersion?.Type == JTokenType.String) {
+        try { windowsVersionUrl = Validation.Url((string)json["wv"], true).AbsoluteUri; }
         catch (FormatException) {}
       }
       // More than 8 entries disables the list entirely rather than truncating it; survivors are
       // deduplicated after normalization.
-      var backups = d["dnsBackup"] as JArray;
+      var backups = json["dnsBackup"] as JArray;
       return new DomainConfig {
         Origins = origins.Select(t=>Validation.Url(t.Type==JTokenType.String?(string)t:(string)t["url"],false,true).AbsoluteUri.TrimEnd('/')).ToArray(),
-        Shop=Validation.Url((string)d["sU"],false,true).AbsoluteUri.TrimEnd('/'),
-        Website=Validation.Url((string)d["jU"],false,true).AbsoluteUri.TrimEnd('/'),
+        Shop=Validation.Url((string)json["sU"],false,true).AbsoluteUri.TrimEnd('/'),
+        Website=Validation.Url((string)json["jU"],false,true).AbsoluteUri.TrimEnd('/'),
         WindowsVersionUrl=windowsVersionUrl,
         // A bounded optional active list. Invalid entries are ignored rather
         // than allowing malformed or duplicate emergency addresses to disable

@@ -553,9 +553,9 @@ namespace Quarirel
                 for (int i = 0; i < count && 4L + (i + 1L) * 56 <= size; i++)
                 {
                     IntPtr row = IntPtr.Add(table, 4 + i * 56);
-                    int type = Marshal.ReadInt32(row, 4);
+                    int mask = Marshal.ReadInt32(row, 4);
                     int index = Marshal.ReadInt32(row, 16);
-                    if (index == interfaceIndex && (type == 0 || type == 128)) return true;
+                    if (index == interfaceIndex && (mask == 0 || mask == 128)) return true;
                 }
                 return false;
             }
